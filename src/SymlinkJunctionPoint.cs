@@ -47,6 +47,11 @@ namespace Torritix.TrustedDevice.PathIntegrity
         /// </summary>
         public const uint IoReparseTagSymlink = 0xA000000C;
 
+        /// <summary>
+        /// Win32 error of DeviceIoControl for an entry that is not a reparse point
+        /// </summary>
+        private const int ErrorNotAReparsePoint = 4390;
+
         private readonly ISafeNativeMethodsWrapper _safeNativeMethodsWrapper;
         private readonly ILogPathIntegrityMessage _logPathIntegrityMessage;
 
@@ -110,9 +115,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
 
                         try
                         {
-                            // For an entry that is not a reparse point this call fails, so
-                            // ordinary files and folders are logged and end up as
-                            // SymLinkJunctionFailed.
+                            // For an entry that is not a reparse point this call fails with
+                            // ERROR_NOT_A_REPARSE_POINT, which means an ordinary file or folder.
                             bool fSuccess = _safeNativeMethodsWrapper.DeviceIoControlWrapper(
                                 pathHandle,
                                 FSCTL_GET_REPARSE_POINT,
@@ -124,7 +128,11 @@ namespace Torritix.TrustedDevice.PathIntegrity
                                 IntPtr.Zero,
                                 out int lpErrorCode);
 
-                            if (!fSuccess)
+                            if (!fSuccess && lpErrorCode == ErrorNotAReparsePoint)
+                            {
+                                retVal = PathSymlinkJunctionReturn.PathNormal;
+                            }
+                            else if (!fSuccess)
                             {
                                 string message = $"{nameof(IsPathSymlinkJunctionPoint)} - DeviceIoControl raised error: {lpErrorCode}";
                                 _logPathIntegrityMessage.NotifyLogMessage(message, Interfaces.LogMessageType.Error);
@@ -303,8 +311,13 @@ namespace Torritix.TrustedDevice.PathIntegrity
             {
                 string tmp = string.Empty;
                 retVal = IsPathSymlinkJunctionPoint(child, ref tmp);
-                // The scan stops at the first link or failure and reports it; the children of
-                // subfolders are not checked here.
+                // Ordinary subfolders are walked into, so links anywhere below are found.
+                if (retVal == PathSymlinkJunctionReturn.PathNormal && Directory.Exists(child))
+                {
+                    retVal = ValidatePathEntries(child);
+                }
+
+                // The scan stops at the first link or failure and reports it.
                 if (retVal == PathSymlinkJunctionReturn.PathSymlinkJunction || retVal == PathSymlinkJunctionReturn.SymLinkJunctionFailed)
                 {
                     break;
@@ -334,9 +347,9 @@ namespace Torritix.TrustedDevice.PathIntegrity
                         ? PathSymlinkJunctionReturn.PathNormal
                         : PathSymlinkJunctionReturn.SymLinkJunctionFailed;
                 }
-                else if (retVal == PathSymlinkJunctionReturn.PathNormal)
+                else if (retVal == PathSymlinkJunctionReturn.PathNormal && Directory.Exists(child))
                 {
-                    // Normal children are walked into recursively, so the whole tree is corrected.
+                    // Normal child folders are walked into recursively, so the whole tree is corrected.
                     retVal = CorrectPathEntries(child);
                 }
 
