@@ -188,13 +188,6 @@ namespace Torritix.TrustedDevice.PathIntegrity
 
             _fileSystemSecurityWrapper.SetOwner(os, owner);
 
-            // The required rules are added before the current ones are read back, so the except
-            // step below leaves only the extra rules for removal.
-            foreach (FileSystemAccessRule rule in rulesSet)
-            {
-                _fileSystemSecurityWrapper.AddAccessRule(os, rule);
-            }
-
             // Inherited rules are read too, so rules coming from the parent also count as extras
             // when they differ from the required set.
             HashSet<FileSystemAccessRule> origRuleSet = _fileSystemSecurityWrapper
@@ -212,6 +205,13 @@ namespace Torritix.TrustedDevice.PathIntegrity
             foreach (FileSystemAccessRule rule in origRuleSet)
             {
                 _fileSystemSecurityWrapper.RemoveAccessRuleSpecific(os, rule);
+            }
+
+            // The required rules are added only after the extras are gone, since an added rule
+            // merges into an existing one for the same identity, which may be an extra.
+            foreach (FileSystemAccessRule rule in rulesSet)
+            {
+                _fileSystemSecurityWrapper.AddAccessRule(os, rule);
             }
         }
 

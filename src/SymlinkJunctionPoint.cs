@@ -70,8 +70,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
         public PathSymlinkJunctionReturn IsPathSymlinkJunctionPoint(string filePath, ref string targetPath)
         {
             PathSymlinkJunctionReturn retVal = PathSymlinkJunctionReturn.SymLinkJunctionFailed;
-            // Four characters are cut from the front of the substitute name before it is reported
-            // as the target.
+            // The four-character device prefix is cut from the front of the substitute name, where
+            // it has one, before it is reported as the target.
             int prefixIndex = 4;
 
             try
@@ -224,7 +224,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
                     // The last element is the given path itself, so only its ancestors are
                     // reported.
                     if (isSymLink == PathSymlinkJunctionReturn.PathSymlinkJunction &&
-                        !folder.Equals(mySplittedList.Last()))
+                        !ReferenceEquals(folder, mySplittedList.Last()))
                     {
                         retVal.Add(new Tuple<string, string>(folderPath.ToString(), tmp));
                     }
@@ -441,13 +441,17 @@ namespace Torritix.TrustedDevice.PathIntegrity
             if (outData.ReparseTag == IoReparseTagSymlink || outData.ReparseTag == IoReparseTagMountPoint)
             {
                 retVal = PathSymlinkJunctionReturn.PathSymlinkJunction;
-                // Offset and length are byte counts into PathBuffer, and Unicode uses two bytes
-                // for each character.
+                // Offset and length are byte counts into the names, and Unicode uses two bytes
+                // for each character; a symbolic link's names follow its four bytes of flags.
                 targetPath = Encoding.Unicode.GetString(
                     outData.PathBuffer,
-                    (int)outData.SubstituteNameOffset,
+                    (int)outData.SubstituteNameOffset + (outData.ReparseTag == IoReparseTagSymlink ? sizeof(uint) : 0),
                     (int)outData.SubstituteNameLength);
-                targetPath = targetPath.Remove(0, prefixIndex);
+                // A relative symbolic link's target has no device prefix "\??\", so nothing is cut.
+                if (targetPath.StartsWith(@"\??\", StringComparison.Ordinal))
+                {
+                    targetPath = targetPath.Remove(0, prefixIndex);
+                }
                 string message =
                     outData.ReparseTag == IoReparseTagSymlink
                         ? "IsPathSymlinkJunctionPoint - file: " +

@@ -27,6 +27,7 @@
 #define SE_RESTORE_PRIVILEGE_LUID 18
 #define REPARSE_HEADER_SIZE 8
 #define SYMLINK_FIXED_SIZE 12
+#define SYMLINK_FLAG_RELATIVE 1u
 
 /* The token handle. A file handle is a malloc'ed copy of its path, so no descriptor stays open;
    Mono's SafeFileHandle never hands it to CloseHandle, so that small copy is not freed. */
@@ -139,9 +140,11 @@ int32_t DeviceIoControl(void *device, uint32_t code, void *in, uint32_t inSize, 
     }
     target[length] = 0;
 
-    /* Substitute name "\??\" + text, then print name text, both UTF-16. */
+    /* Substitute name "\??\" + text, then print name text, both UTF-16; as on Windows, a
+       relative target has no prefix and is flagged relative. */
     uint16_t names[2 * PATH_MAX + 4];
-    size_t prefix = utf8_to_utf16("\\??\\", names);
+    int relative = target[0] != '/';
+    size_t prefix = relative ? 0 : utf8_to_utf16("\\??\\", names);
     size_t printLength = utf8_to_utf16(target, names + prefix);
     size_t substituteLength = prefix + printLength;
     memcpy(names + substituteLength, names + prefix, printLength * sizeof(uint16_t));
@@ -160,7 +163,7 @@ int32_t DeviceIoControl(void *device, uint32_t code, void *in, uint32_t inSize, 
     put16(buffer, 10, (uint16_t)(substituteLength * sizeof(uint16_t)));
     put16(buffer, 12, (uint16_t)(substituteLength * sizeof(uint16_t)));
     put16(buffer, 14, (uint16_t)(printLength * sizeof(uint16_t)));
-    put32(buffer, 16, 0);
+    put32(buffer, 16, relative ? SYMLINK_FLAG_RELATIVE : 0);
     memcpy(buffer + REPARSE_HEADER_SIZE + SYMLINK_FIXED_SIZE, names, pathBytes);
     if (bytesReturned != NULL)
         *bytesReturned = (uint32_t)total;

@@ -66,7 +66,7 @@ namespace Torritix.TrustedDevice.PathIntegrity.Tests
             Directory.Delete(Root, true);
         }
 
-        private static void Link(string linkPath, string target)
+        public static void Link(string linkPath, string target)
         {
             if (symlink(target, linkPath) != 0)
             {

@@ -26,6 +26,12 @@ namespace Torritix.TrustedDevice.PathIntegrity.Tests
                 _tree.SymlinkJunctionPoint.IsPathSymlinkJunctionPoint(Path.Combine(_tree.Watched, "filelink"), ref target));
             Assert.Equal(_tree.TargetFile, target);
 
+            // A relative target has no device prefix, so none is cut from it.
+            LinkTree.Link(Path.Combine(_tree.Root, "relative"), "data");
+            Assert.Equal(PathSymlinkJunctionReturn.PathSymlinkJunction,
+                _tree.SymlinkJunctionPoint.IsPathSymlinkJunctionPoint(Path.Combine(_tree.Root, "relative"), ref target));
+            Assert.Equal("data", target);
+
             Assert.Equal(PathSymlinkJunctionReturn.PathNormal,
                 _tree.SymlinkJunctionPoint.IsPathSymlinkJunctionPoint(Path.Combine(_tree.Watched, "plain.txt"), ref target));
             Assert.Equal(PathSymlinkJunctionReturn.PathNormal,

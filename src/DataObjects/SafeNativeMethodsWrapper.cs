@@ -41,7 +41,8 @@ namespace Torritix.TrustedDevice.PathIntegrity.DataObjects
         private const string SeRestorePrivilege = "SeRestorePrivilege";
 
         /// <summary>
-        /// Symbolic link reparse data as returned by FSCTL_GET_REPARSE_POINT
+        /// Reparse data as returned by FSCTL_GET_REPARSE_POINT, in the junction layout; for a
+        /// symbolic link PathBuffer starts with its four bytes of flags
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct ReparseDataBuffer
@@ -82,12 +83,7 @@ namespace Torritix.TrustedDevice.PathIntegrity.DataObjects
             public ushort PrintNameLength;
 
             /// <summary>
-            /// Symbolic link flags
-            /// </summary>
-            public uint Flags;
-
-            /// <summary>
-            /// Substitute and print names, Unicode
+            /// Substitute and print names, Unicode, after a symbolic link's flags
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 0x3FF0)]
             public byte[] PathBuffer;
