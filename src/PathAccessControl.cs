@@ -236,14 +236,14 @@ namespace Torritix.TrustedDevice.PathIntegrity
             }
             else
             {
-                HashSet<FileSystemAccessRule> myHashSet = _fileSystemSecurityWrapper
+                HashSet<FileSystemAccessRule> currentRuleSet = _fileSystemSecurityWrapper
                     .GetAccessRules(os, true, true, typeof(SecurityIdentifier))
                     .Cast<FileSystemAccessRule>()
                     .ToHashSet(new DataObjects.FileSystemAccessRuleComparer());
 
                 // The comparer decides which rules are equal; any extra or missing rule makes the
                 // result Invalid.
-                if (!myHashSet.SetEquals(rulesSet))
+                if (!currentRuleSet.SetEquals(rulesSet))
                 {
                     retVal = PathAccessControlReturn.Invalid;
                 }

@@ -212,21 +212,21 @@ namespace Torritix.TrustedDevice.PathIntegrity
             {
                 StringBuilder folderPath = new StringBuilder();
                 DirectoryInfo path = new DirectoryInfo(filePath);
-                List<Tuple<string, bool>> mySplittedList = new List<Tuple<string, bool>>();
+                List<Tuple<string, bool>> pathParts = new List<Tuple<string, bool>>();
                 // The list is built root first, so each loop pass appends one more level and
                 // checks the path built so far.
-                SplitPath(path, ref mySplittedList);
-                foreach (Tuple<string, bool> folder in mySplittedList)
+                SplitPath(path, ref pathParts);
+                foreach (Tuple<string, bool> folder in pathParts)
                 {
-                    string tmp = string.Empty;
+                    string targetPath = string.Empty;
                     folderPath.Append(folder.Item1);
-                    PathSymlinkJunctionReturn isSymLink = IsPathSymlinkJunctionPoint(folderPath.ToString(), ref tmp);
+                    PathSymlinkJunctionReturn folderResult = IsPathSymlinkJunctionPoint(folderPath.ToString(), ref targetPath);
                     // The last element is the given path itself, so only its ancestors are
                     // reported.
-                    if (isSymLink == PathSymlinkJunctionReturn.PathSymlinkJunction &&
-                        !ReferenceEquals(folder, mySplittedList.Last()))
+                    if (folderResult == PathSymlinkJunctionReturn.PathSymlinkJunction &&
+                        !ReferenceEquals(folder, pathParts.Last()))
                     {
-                        retVal.Add(new Tuple<string, string>(folderPath.ToString(), tmp));
+                        retVal.Add(new Tuple<string, string>(folderPath.ToString(), targetPath));
                     }
 
                     // The root name already ends with a separator, so none is added after it.
@@ -309,8 +309,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
             string[] files = Directory.GetFileSystemEntries(filePath);
             foreach (string child in files)
             {
-                string tmp = string.Empty;
-                retVal = IsPathSymlinkJunctionPoint(child, ref tmp);
+                string targetPath = string.Empty;
+                retVal = IsPathSymlinkJunctionPoint(child, ref targetPath);
                 // Ordinary subfolders are walked into, so links anywhere below are found.
                 if (retVal == PathSymlinkJunctionReturn.PathNormal && Directory.Exists(child))
                 {
@@ -338,8 +338,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
             string[] files = Directory.GetFileSystemEntries(filePath);
             foreach (string child in files)
             {
-                string tmp = string.Empty;
-                retVal = IsPathSymlinkJunctionPoint(child, ref tmp);
+                string targetPath = string.Empty;
+                retVal = IsPathSymlinkJunctionPoint(child, ref targetPath);
                 if (retVal == PathSymlinkJunctionReturn.PathSymlinkJunction)
                 {
                     // The child link is swapped for an empty entry and is not walked into.
@@ -478,8 +478,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
         /// first the root then Users and so on
         /// </summary>
         /// <param name="path">directory to split</param>
-        /// <param name="myList">List container for given <paramref name="path"/></param>
-        private void SplitPath(DirectoryInfo path, ref List<Tuple<string, bool>> myList)
+        /// <param name="pathParts">List container for given <paramref name="path"/></param>
+        private void SplitPath(DirectoryInfo path, ref List<Tuple<string, bool>> pathParts)
         {
             bool isRoot = false;
             if (path == null)
@@ -488,7 +488,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
             }
 
             // The parent is added first, so the list runs from the root down to this path.
-            SplitPath(path.Parent, ref myList);
+            SplitPath(path.Parent, ref pathParts);
 
             // Only the entry with no parent, the root, is marked true.
             if (path.Parent == null)
@@ -496,7 +496,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
                 isRoot = true;
             }
 
-            myList.Add(new Tuple<string, bool>(path.Name, isRoot));
+            pathParts.Add(new Tuple<string, bool>(path.Name, isRoot));
         }
     }
 }
