@@ -20,7 +20,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
         /// <summary>
         /// File Get reparse point 
         /// </summary>
-        private const int FSCTL_GET_REPARSE_POINT = 0x00000900A8;
+        private const int FSCTL_GET_REPARSE_POINT = 0x000900A8;
 
         /// <summary>
         /// Generic read access right
@@ -215,7 +215,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
                 List<Tuple<string, bool>> pathParts = new List<Tuple<string, bool>>();
                 // The list is built root first, so each loop pass appends one more level and
                 // checks the path built so far.
-                SplitPath(path, ref pathParts);
+                SplitPath(path, pathParts);
                 foreach (Tuple<string, bool> folder in pathParts)
                 {
                     string targetPath = string.Empty;
@@ -230,7 +230,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
                     }
 
                     // The root name already ends with a separator, so none is added after it.
-                    if (folder.Item2 != true)
+                    if (!folder.Item2)
                     {
                         folderPath.Append(Path.DirectorySeparatorChar);
                     }
@@ -435,8 +435,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
         private PathSymlinkJunctionReturn ProcessDeviceIoControlWrapperSuccessfulReturn(string filePath, ref string targetPath, IntPtr outPtr, int prefixIndex)
         {
             PathSymlinkJunctionReturn retVal;
-            SafeNativeMethodsWrapper.ReparseDataBuffer outData = default;
-            outData = (SafeNativeMethodsWrapper.ReparseDataBuffer)Marshal.PtrToStructure(outPtr, outData.GetType());
+            SafeNativeMethodsWrapper.ReparseDataBuffer outData =
+                Marshal.PtrToStructure<SafeNativeMethodsWrapper.ReparseDataBuffer>(outPtr);
 
             if (outData.ReparseTag == IoReparseTagSymlink || outData.ReparseTag == IoReparseTagMountPoint)
             {
@@ -445,8 +445,8 @@ namespace Torritix.TrustedDevice.PathIntegrity
                 // for each character; a symbolic link's names follow its four bytes of flags.
                 targetPath = Encoding.Unicode.GetString(
                     outData.PathBuffer,
-                    (int)outData.SubstituteNameOffset + (outData.ReparseTag == IoReparseTagSymlink ? sizeof(uint) : 0),
-                    (int)outData.SubstituteNameLength);
+                    outData.SubstituteNameOffset + (outData.ReparseTag == IoReparseTagSymlink ? sizeof(uint) : 0),
+                    outData.SubstituteNameLength);
                 // A relative symbolic link's target has no device prefix "\??\", so nothing is cut.
                 if (targetPath.StartsWith(@"\??\", StringComparison.Ordinal))
                 {
@@ -479,7 +479,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
         /// </summary>
         /// <param name="path">directory to split</param>
         /// <param name="pathParts">List container for given <paramref name="path"/></param>
-        private void SplitPath(DirectoryInfo path, ref List<Tuple<string, bool>> pathParts)
+        private void SplitPath(DirectoryInfo path, List<Tuple<string, bool>> pathParts)
         {
             bool isRoot = false;
             if (path == null)
@@ -488,7 +488,7 @@ namespace Torritix.TrustedDevice.PathIntegrity
             }
 
             // The parent is added first, so the list runs from the root down to this path.
-            SplitPath(path.Parent, ref pathParts);
+            SplitPath(path.Parent, pathParts);
 
             // Only the entry with no parent, the root, is marked true.
             if (path.Parent == null)

@@ -22,7 +22,7 @@ namespace Torritix.TrustedDevice.PathIntegrity.DataObjects
         /// exception
         /// </summary>
         /// <param name="message">message to display</param>
-        /// <param name="messageType">messsage type Info/Error/Warning</param>
+        /// <param name="messageType">message type Info/Error/Warning</param>
         /// <param name="ex">Exception raised otherwise null</param>
         public void NotifyLogMessage(
             string message, 
